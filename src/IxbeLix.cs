@@ -254,7 +254,7 @@ namespace IxbeLix
                             lblStatusApi.ForeColor = Color.FromArgb(52, 211, 153);
                         }));
 
-                        string jsonContent = await response.Content.ReadAsStringAsync(cancellationToken);
+                        string jsonContent = await response.Content.ReadAsStringAsync();
                         using JsonDocument doc = JsonDocument.Parse(jsonContent);
                         var root = doc.RootElement;
 
@@ -328,7 +328,7 @@ namespace IxbeLix
             foreach (var line in lines)
             {
                 if (string.IsNullOrWhiteSpace(line) || line.StartsWith("#")) continue;
-                var parts = line.Split('=', 2);
+                var parts = line.Split(new[] { '=' }, 2);
                 if (parts.Length == 2)
                 {
                     var key = parts[0].Trim();
