@@ -46,7 +46,7 @@ namespace IxbeLix
         {
             LoadConfig();
             InitializeUI();
-            StartServices();
+            this.Load += (s, e) => StartServices();
         }
 
         private void InitializeUI()
