@@ -262,15 +262,21 @@ namespace IxbeLix
                         {
                             foreach (var signal in signals.EnumerateArray())
                             {
-                                int id = signal.GetProperty("id").GetInt32();
-                                string account = signal.GetProperty("account").GetString() ?? "9999";
-                                string code = signal.GetProperty("code").GetString() ?? "9999";
+                                try
+                                {
+                                    int id = signal.GetProperty("id").GetInt32();
+                                    if (id > lastSignalId) lastSignalId = id;
+                                    string account = signal.GetProperty("account").GetString() ?? "9999";
+                                    string code = signal.GetProperty("code").GetString() ?? "9999";
 
-                                if (id > lastSignalId) lastSignalId = id;
-
-                                string siaMessage = $"{account} 18 {code} 01 001\r\n";
-                                Log("[ТРЕВОГА] Трансляция в пульт -> " + siaMessage.Trim(), Color.FromArgb(248, 113, 113));
-                                BroadcastToTcp(siaMessage);
+                                    string siaMessage = $"{account} 18 {code} 01 001\r\n";
+                                    Log("[ТРЕВОГА] Трансляция в пульт -> " + siaMessage.Trim(), Color.FromArgb(248, 113, 113));
+                                    BroadcastToTcp(siaMessage);
+                                }
+                                catch (Exception ex)
+                                {
+                                    Log($"[API Ошибка] Пропущен сигнал {signal}: {ex.Message}", Color.Red);
+                                }
                             }
                         }
                     }
@@ -335,8 +341,8 @@ namespace IxbeLix
                     var val = parts[1].Trim();
                     if (key == "API_URL") apiUrl = val;
                     if (key == "COMPANY_TOKEN") token = val;
-                    if (key == "TCP_PORT") int.TryParse(val, out tcpPort);
-                    if (key == "POLL_INTERVAL_MS") int.TryParse(val, out pollInterval);
+                    if (key == "TCP_PORT" && int.TryParse(val, out int port)) tcpPort = port;
+                    if (key == "POLL_INTERVAL_MS" && int.TryParse(val, out int interval)) pollInterval = interval;
                 }
             }
         }

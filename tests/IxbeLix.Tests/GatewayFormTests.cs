@@ -43,7 +43,7 @@ namespace IxbeLix.Tests
             int tcpPort = FreePort();
             int stations = 0;
             Start(ServeApi(url => (200, "{\"success\":true,\"signals\":[" + (Volatile.Read(ref stations) == 2 && url.EndsWith("last_id=0")
-                ? "{\"id\":7,\"account\":\"1234\",\"code\":\"E130\"},{\"id\":8,\"account\":\"5678\",\"code\":\"R401\"}" : "") + "]}")), tcpPort);
+                ? "{\"id\":7,\"account\":\"1234\",\"code\":\"E130\"},{\"id\":8,\"account\":\"5678\",\"code\":\"R401\"},{\"id\":9,\"account\":\"9012\"}" : "") + "]}")), tcpPort);
             using (TcpClient first = new TcpClient("127.0.0.1", tcpPort))
             using (TcpClient second = new TcpClient("127.0.0.1", tcpPort))
             {
@@ -52,10 +52,24 @@ namespace IxbeLix.Tests
                 string expected = "1234 18 E130 01 001\r\n5678 18 R401 01 001\r\n";
                 Assert.Equal(expected, Receive(first, expected.Length));
                 Assert.Equal(expected, Receive(second, expected.Length));
-                WaitFor(true, () => polls.Any(url => url.EndsWith("last_id=8")));
+                WaitFor(true, () => polls.Any(url => url.EndsWith("last_id=9")));
                 Assert.All(polls, url => Assert.StartsWith("/gateway_api.php?action=get_new_signals&token=secret&last_id=", url));
                 Assert.Equal(0, first.Available + second.Available);
             }
+        }
+
+        [Fact]
+        public void KeepsTheDefaultPortAndIntervalWhenTheConfigHoldsNoNumber()
+        {
+            Start(ServeApi(url => (200, "{\"success\":true,\"signals\":[]}")), "abc", "abc");
+            WaitFor(1, () => polls.Count);
+            Thread.Sleep(500);
+            Assert.Single(polls);
+            form!.BeginInvoke(new Action(() => Find<Button>("Настройки").PerformClick()));
+            Form settings = OtherForm();
+            Assert.Equal("5000", OnUi(() => settings.Controls.OfType<TextBox>().Last().Text));
+            OnUi(() => settings.DialogResult = DialogResult.Cancel);
+            WaitFor(1, () => OnUi(() => Application.OpenForms.Count));
         }
 
         [Fact]
@@ -101,9 +115,9 @@ namespace IxbeLix.Tests
             api.Close();
         }
 
-        private void Start(int apiPort, int tcpPort)
+        private void Start(int apiPort, object tcpPort, string pollInterval = "100")
         {
-            File.WriteAllText("config.ini", $"API_URL=http://127.0.0.1:{apiPort}/gateway_api.php\nCOMPANY_TOKEN=secret\nTCP_PORT={tcpPort}\nPOLL_INTERVAL_MS=100");
+            File.WriteAllText("config.ini", $"API_URL=http://127.0.0.1:{apiPort}/gateway_api.php\nCOMPANY_TOKEN=secret\nTCP_PORT={tcpPort}\nPOLL_INTERVAL_MS={pollInterval}");
             ManualResetEventSlim shown = new ManualResetEventSlim();
             uiThread = new Thread(() =>
             {
@@ -140,9 +154,15 @@ namespace IxbeLix.Tests
         private void AnswerClose(DialogResult answer)
         {
             form!.BeginInvoke(new Action(form.Close));
-            Form? confirmation = null;
-            WaitFor(true, () => (confirmation = OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form))) != null);
-            OnUi(() => confirmation!.DialogResult = answer);
+            Form confirmation = OtherForm();
+            OnUi(() => confirmation.DialogResult = answer);
+        }
+
+        private Form OtherForm()
+        {
+            Form? other = null;
+            WaitFor(true, () => (other = OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form))) != null);
+            return other!;
         }
 
         private string Status(string prefix)
