@@ -46,7 +46,7 @@ namespace IxbeLix
         {
             LoadConfig();
             InitializeUI();
-            this.Load += (s, e) => StartServices();
+            this.Shown += (s, e) => StartServices();
         }
 
         private void InitializeUI()
