@@ -44,6 +44,7 @@ namespace IxbeLix.Tests
             int stations = 0;
             Start(ServeApi(url => (200, "{\"success\":true,\"signals\":[" + (Volatile.Read(ref stations) == 2 && url.EndsWith("last_id=0")
                 ? "{\"id\":7,\"account\":\"1234\",\"code\":\"E130\"},{\"id\":8,\"account\":\"5678\",\"code\":\"R401\"},{\"id\":9,\"account\":\"9012\"}" : "") + "]}")), tcpPort);
+            WaitFor($"TCP: Порт {tcpPort} (Слушает)", () => Status("TCP:"));
             using (TcpClient first = new TcpClient("127.0.0.1", tcpPort))
             using (TcpClient second = new TcpClient("127.0.0.1", tcpPort))
             {
@@ -65,11 +66,11 @@ namespace IxbeLix.Tests
             WaitFor(1, () => polls.Count);
             Thread.Sleep(500);
             Assert.Single(polls);
-            form!.BeginInvoke(new Action(() => Find<Button>("Настройки").PerformClick()));
+            IAsyncResult opened = form!.BeginInvoke(new Action(() => Find<Button>("Настройки").PerformClick()));
             Form settings = OtherForm();
             Assert.Equal("5000", OnUi(() => settings.Controls.OfType<TextBox>().Last().Text));
             OnUi(() => settings.DialogResult = DialogResult.Cancel);
-            WaitFor(1, () => OnUi(() => Application.OpenForms.Count));
+            form.EndInvoke(opened);
         }
 
         [Fact]
