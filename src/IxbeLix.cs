@@ -158,7 +158,7 @@ namespace IxbeLix
             Task.Run(() => ApiPollingLoop(cts.Token));
         }
 
-        private void StartTcpServer(CancellationToken token)
+        private void StartTcpServer(CancellationToken cancellationToken)
         {
             try
             {
@@ -171,7 +171,7 @@ namespace IxbeLix
                 }));
                 Log($"TCP-сервер Contact ID запущен на порту {tcpPort}", Color.FromArgb(56, 189, 248));
 
-                while (!token.IsCancellationRequested)
+                while (!cancellationToken.IsCancellationRequested)
                 {
                     if (tcpListener.Pending())
                     {
