@@ -306,10 +306,10 @@ namespace IxbeLix
 
         private void OpenSettings()
         {
-            Form setForm = new Form { Text = "Настройки шлюза", Size = new Size(400, 250), BackColor = Color.FromArgb(15, 23, 42), ForeColor = Color.White, StartPosition = FormStartPosition.CenterParent };
-            Label lbT = new Label { Text = "Токен компании:", Location = new Point(20, 20), AutoSize = true };
+            Form settingsForm = new Form { Text = "Настройки шлюза", Size = new Size(400, 250), BackColor = Color.FromArgb(15, 23, 42), ForeColor = Color.White, StartPosition = FormStartPosition.CenterParent };
+            Label lblToken = new Label { Text = "Токен компании:", Location = new Point(20, 20), AutoSize = true };
             TextBox txtToken = new TextBox { Text = token, Location = new Point(20, 40), Width = 340 };
-            Label lbP = new Label { Text = "TCP Порт:", Location = new Point(20, 80), AutoSize = true };
+            Label lblPort = new Label { Text = "TCP Порт:", Location = new Point(20, 80), AutoSize = true };
             TextBox txtPort = new TextBox { Text = tcpPort.ToString(), Location = new Point(20, 100), Width = 100 };
             Button btnSave = new Button { Text = "Сохранить и перезапустить", Location = new Point(20, 150), Width = 340, Height = 40, BackColor = Color.FromArgb(56, 189, 248), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
 
@@ -320,8 +320,8 @@ namespace IxbeLix
                 Environment.Exit(0);
             };
 
-            setForm.Controls.AddRange(new Control[] { lbT, txtToken, lbP, txtPort, btnSave });
-            setForm.ShowDialog();
+            settingsForm.Controls.AddRange(new Control[] { lblToken, txtToken, lblPort, txtPort, btnSave });
+            settingsForm.ShowDialog();
         }
 
         private void LoadConfig()
